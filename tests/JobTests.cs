@@ -51,6 +51,8 @@ public class JobTests {
 	// Texture pixels run bottom row first, so the picture's top row comes last.
 	Color32[] Shown() { return ((RawImage)Scene.Viewer.FinalTextureTransform.GetComponent(typeof(RawImage))).texture.GetPixels32(); }
 
+	static bool Green(Color32 pixel) { return pixel.r < 2 && pixel.g > 253 && pixel.b < 2; }
+
 	[Fact]
 	public void ArrowsShowOneSlideAtATimeHeldAtBothEnds() {
 		var keys = new[] { KeyCode.RightArrow, KeyCode.DownArrow, KeyCode.RightArrow, KeyCode.LeftArrow, KeyCode.UpArrow, KeyCode.LeftArrow };
@@ -106,8 +108,7 @@ public class JobTests {
 
 		Scene.Viewer.WrapperHueOffset(120f);
 		Filter((int)FilterImageMode.HUE);
-		var red = Shown().Last();
-		Assert.True(red.r < 2 && red.g > 253 && red.b < 2);
+		Assert.True(Green(Shown().Last()));
 	}
 
 	[Fact]
@@ -131,7 +132,7 @@ public class JobTests {
 		viewer.WrapperHueOffset(120f);
 		Assert.Equal("Hue Offset: 120deg", viewer.LabelHueOffset.text);
 		Settle();
-		Assert.True(Shown().Last().g > 253);
+		Assert.True(Green(Shown().Last()));
 
 		viewer.WrapperDebugMode(false);
 		viewer.WrapperFilterImage();
@@ -174,7 +175,7 @@ public class JobTests {
 	public void TheWheelZoomsSmoothlyBetweenAQuarterAndTenTimes() {
 		var picture = Scene.Viewer.FinalTextureTransform;
 		Scroll(1f);
-		Assert.InRange(picture.localScale.x, 1.0001f, 1.1f);
+		Assert.InRange(picture.localScale.x, 1.0001f, 1.09f);
 		for (var a = 0 ; a < 100 ; a ++) Scroll(1f);
 		Assert.InRange(picture.localScale.x, 9f, 10f);
 		for (var a = 0 ; a < 100 ; a ++) Scroll(-1f);
