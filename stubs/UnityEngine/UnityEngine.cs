@@ -112,7 +112,6 @@ namespace UnityEngine {
 
 	public class Component : Object {
 		public GameObject gameObject { get; internal set; }
-		public Transform transform { get { return gameObject.transform; } }
 
 		public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
 	}
