@@ -37,13 +37,13 @@ public class JobTests {
 		Scene.Viewer.WrapperLoadImage();
 	}
 
-	// Runs frames until the queue is dry and no slice runs, with a bound.
 	void Filter(int mode) {
 		Scene.Viewer.WrapperFilterMode(mode);
 		Scene.Viewer.WrapperFilterImage();
 		Settle();
 	}
 
+	// Runs frames until the queue is dry and no slice runs, with a bound.
 	void Settle() {
 		for (var a = 0 ; a < 600 && !(Scene.Viewer.Pause && Scene.IndicatorsShown() == 0) ; a ++) Scene.Frame();
 	}
