@@ -156,8 +156,8 @@ public class ThreadingScript : MonoBehaviour {
 #region Core routines
 
 	public virtual void FilterImage() {
-		// In realtime mode the hue slider handler builds the matrix itself before calling here.
-		if (!RealtimeMode && ImageFilterMode == (int)FilterImageMode.HUE) CreateHueArray((int)HueOffset);
+		// Built here in realtime mode too, as Filter may be pressed before the hue slider moves.
+		if (ImageFilterMode == (int)FilterImageMode.HUE) CreateHueArray((int)HueOffset);
 
 		TimeTaken = 0f;
 		Pause = false;
@@ -336,6 +336,8 @@ public class ThreadingScript : MonoBehaviour {
 		LabelHueOffset.text = string.Format("Hue Offset: {0}deg", (int)value);
 
 		if (RealtimeMode) {
+			// The new offset replaces the run in flight rather than adding workers beside it.
+			WrapperStop();
 			CreateHueArray((int)HueOffset);
 			FilterImage();
 		}
@@ -351,6 +353,13 @@ public class ThreadingScript : MonoBehaviour {
 		SlicesQueue.Clear();
 		// Running workers are aborted; their slices stay only partly filtered.
 		for (var a = 0 ; a < Threads.Count ; a ++) Threads[a].Abort();
+		// Once the aborts land, slices that ended are still shown and the aborted workers leave no
+		// entry, indicator or running timer behind.
+		for (var a = 0 ; a < Threads.Count ; a ++) Threads[a].Join();
+		while (ThreadCallbacks.Count > 0) ParseThreadCallback();
+		Threads.Clear();
+		for (var a = 0 ; a < ProcessorsCount ; a ++) ActiveThreadsTransforms[a].gameObject.SetActive(false);
+		Pause = true;
 	}
 
 	public virtual void WrapperSave() { SaveImage(); }

@@ -127,10 +127,22 @@ public class JobTests {
 		Assert.Contains(viewer.FinalTextureTransform.Cast<RectTransform>(), a => a.gameObject.activeSelf && a.sizeDelta.x == 60f);
 		Settle();
 
+		// The offset set before realtime mode is on is used by Filter in it; then the slider is
+		// dragged twice while slices are still queued.
+		Load(60 * 8 * SystemInfo.processorCount, 60);
 		viewer.WrapperFilterMode((int)FilterImageMode.HUE);
+		viewer.WrapperHueOffset(120f);
 		viewer.WrapperRealtimeMode(true);
+		viewer.WrapperFilterImage();
+		Settle();
+		Assert.True(Green(Shown().Last()));
+		viewer.WrapperHueOffset(60f);
 		viewer.WrapperHueOffset(120f);
 		Assert.Equal("Hue Offset: 120deg", viewer.LabelHueOffset.text);
+		// Each drag replaces the run in flight, so the queue holds one run's slices at most.
+		var frames = 0;
+		for (; frames < 600 && !viewer.Pause ; frames ++) Scene.Frame();
+		Assert.InRange(frames, 1, 10 * SystemInfo.processorCount);
 		Settle();
 		Assert.True(Green(Shown().Last()));
 
