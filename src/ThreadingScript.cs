@@ -108,8 +108,11 @@ public class ThreadingScript : MonoBehaviour {
 #region LoadingImage routines
 
 	public virtual IEnumerator LoadImage() {
+		// A run in flight would go on filtering into the new picture's pixels with the old sizes.
+		WrapperStop();
 		FinalTextureTransform.gameObject.SetActive(false);
 		Destroy(FinalTexture);
+		Destroy(OriginalTexture);
 
 		if (!string.IsNullOrEmpty(ImageURL)) {
 			var www = new WWW(ImageURL);

@@ -67,10 +67,15 @@ public class JobTests {
 	[Fact]
 	public void LoadShowsThePictureUprightAtItsSizeOrElseThePlaceholder() {
 		var picture = (RectTransform)Scene.Viewer.FinalTextureTransform;
+		// A new picture ends the filter still running on the one before.
+		Load(30 * (SystemInfo.processorCount + 1), 30);
+		Scene.Viewer.WrapperFilterMode((int)FilterImageMode.INVERT);
+		Scene.Viewer.WrapperFilterImage();
 		Load(70, 50);
+		Settle();
 		Assert.True(picture.gameObject.activeSelf);
 		Assert.Equal(new Vector2(70f, 50f), picture.sizeDelta);
-		Assert.Equal(new Color32(10, 20, 30, 200), Shown()[0]);
+		Assert.All(Shown().Take(70 * 49), a => Assert.Equal(new Color32(10, 20, 30, 200), a));
 		Assert.Equal(new Color32(255, 0, 0, 255), Shown().Last());
 
 		foreach (var url in new[] { "", "file:///missing/picture.png" }) {
