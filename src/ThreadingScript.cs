@@ -168,10 +168,10 @@ public class ThreadingScript : MonoBehaviour {
 		for (var a = 0 ; a < ProcessorsCount ; a ++) ((RectTransform)ActiveThreadsTransforms[a]).sizeDelta = new Vector2(SliceResolution, SliceResolution);
 		// Tile counts round up so the last row and column cover the leftover pixels. Example:
 		// 100px wide with 30px tiles gives 4 columns, the last 10px wide.
-		var Slice = new Vector2(Mathf.Ceil(TextureResolution.x / SliceResolution), Mathf.Ceil(TextureResolution.y / SliceResolution));
+		var slice_count = new Vector2(Mathf.Ceil(TextureResolution.x / SliceResolution), Mathf.Ceil(TextureResolution.y / SliceResolution));
 
-		for (var a = 0 ; a < Slice.y ; a ++) {
-			for (var b = 0 ; b < Slice.x ; b ++) {
+		for (var a = 0 ; a < slice_count.y ; a ++) {
+			for (var b = 0 ; b < slice_count.x ; b ++) {
 				// Edge tiles shrink to what remains of the image instead of running past it.
 				var width = (int)((b + 1) * SliceResolution > TextureResolution.x ? TextureResolution.x - (b * SliceResolution) : SliceResolution);
 				var height = (int)((a + 1) * SliceResolution > TextureResolution.y ? TextureResolution.y - (a * SliceResolution) : SliceResolution);
@@ -181,8 +181,8 @@ public class ThreadingScript : MonoBehaviour {
 
 		// Never starts more workers than there are tiles, since each StartThread takes one tile
 		// from the queue and would fail on an empty queue.
-		var stc = (int)Mathf.Min(Slice.x * Slice.y, ProcessorsCount);
-		for (var a = 0 ; a < stc ; a ++) StartThread((byte)a); 
+		var thread_count = (int)Mathf.Min(slice_count.x * slice_count.y, ProcessorsCount);
+		for (var a = 0 ; a < thread_count ; a ++) StartThread((byte)a); 
 	}
 
 	public virtual void StartThread(byte threadID) {
@@ -232,10 +232,10 @@ public class ThreadingScript : MonoBehaviour {
 	}
 
 	public virtual void ParseThreadCallback() {
-		NewThreadData template;
+		NewThreadData callback;
 		// Each finished slice triggers a full upload of the whole pixel array, so the texture
 		// shows progress slice by slice.
-		lock (ThreadCallbacks) template = ThreadCallbacks[0];
+		lock (ThreadCallbacks) callback = ThreadCallbacks[0];
 		FinalTexture.SetPixels32(FinalTexturePixels);
 		FinalTexture.Apply();
 
@@ -243,10 +243,10 @@ public class ThreadingScript : MonoBehaviour {
 		// Threads are removed in order of completion, not by identity, so this only keeps the list
 		// length equal to the number of running workers.
 		Threads.RemoveAt(0);
-		ActiveThreadsTransforms[template.ThreadID].gameObject.SetActive(false);
+		ActiveThreadsTransforms[callback.ThreadID].gameObject.SetActive(false);
 		// The freed thread ID is reused for the next slice, so at most ProcessorsCount workers run
 		// and each indicator sprite maps to one worker.
-		if (SlicesQueue.Count > 0) StartThread(template.ThreadID);
+		if (SlicesQueue.Count > 0) StartThread(callback.ThreadID);
 		else Pause = true;
 	}
 
