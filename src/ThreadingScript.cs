@@ -303,14 +303,14 @@ public class ThreadingScript : MonoBehaviour {
         var cos_val = Mathf.Cos(offset * 0.01745329251f);
         var sin_val = Mathf.Sin(offset * 0.01745329251f);
         var third_value = 1f/3f;
-        var x = 1f/Mathf.Sqrt(3);
-        var temp_third1 = (1f - cos_val) * third_value;
-        var temp_three2 = x * sin_val;
+        var axis_component = 1f/Mathf.Sqrt(3);
+        var axis_part = (1f - cos_val) * third_value;
+        var cross_part = axis_component * sin_val;
 
         HueOffsetArray = new float[3];
-        HueOffsetArray[0] = temp_third1 + cos_val;
-        HueOffsetArray[1] = temp_third1 - temp_three2;
-        HueOffsetArray[2] = temp_third1 + temp_three2;
+        HueOffsetArray[0] = axis_part + cos_val;
+        HueOffsetArray[1] = axis_part - cross_part;
+        HueOffsetArray[2] = axis_part + cross_part;
 	}
 
 #endregion
