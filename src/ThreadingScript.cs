@@ -296,12 +296,12 @@ public class ThreadingScript : MonoBehaviour {
     }
 
 	/// <summary>
-	/// Builds the weights for rotating hue by offset degrees; 0.01745329251 converts degrees to
-	/// radians. Example: offset 0 gives weights 1, 0, 0, leaving pixels unchanged.
+	/// Builds the weights for rotating hue by offset degrees. Example: offset 0 gives weights 1, 0,
+	/// 0, leaving pixels unchanged.
 	/// </summary>
 	public virtual void CreateHueArray(int offset) {
-        var cos_val = Mathf.Cos(offset * 0.01745329251f);
-        var sin_val = Mathf.Sin(offset * 0.01745329251f);
+        var cos_val = Mathf.Cos(offset * Mathf.Deg2Rad);
+        var sin_val = Mathf.Sin(offset * Mathf.Deg2Rad);
         var third_value = 1f/3f;
         var axis_component = 1f/Mathf.Sqrt(3);
         var axis_part = (1f - cos_val) * third_value;
