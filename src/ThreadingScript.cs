@@ -255,21 +255,18 @@ public class ThreadingScript : MonoBehaviour {
 #region Additional routines
 
 	public virtual Color32 InvertPixel32(Color32 pixel) {
-		var newpixel = new Color32((byte)(255 - pixel.r), (byte)(255 - pixel.g), (byte)(255 - pixel.b), 255);
-		return newpixel;
+		return new Color32((byte)(255 - pixel.r), (byte)(255 - pixel.g), (byte)(255 - pixel.b), 255);
 	}
 
 	public virtual Color32 SquarePixel32(Color32 pixel) {
 		var r = pixel.r / 255f;
 		var g = pixel.g / 255f;
 		var b = pixel.b / 255f;
-		var newpixel = new Color32((byte)(r * r * 255), (byte)(g * g * 255), (byte)(b * b * 255), 255);
-		return newpixel;
+		return new Color32((byte)(r * r * 255), (byte)(g * g * 255), (byte)(b * b * 255), 255);
 	}
 
 	public virtual Color32 InvertPixel32(Color32 pixel, bool alpha) {
-		var newpixel = new Color32((byte)(255 - pixel.r), (byte)(255 - pixel.g), (byte)(255 - pixel.b), (byte)(alpha ? 255 - pixel.a : 255));
-		return newpixel;
+		return new Color32((byte)(255 - pixel.r), (byte)(255 - pixel.g), (byte)(255 - pixel.b), (byte)(alpha ? 255 - pixel.a : 255));
 	}
 
 	public virtual Color32 SquarePixel32(Color32 pixel, bool alpha) {
@@ -277,8 +274,7 @@ public class ThreadingScript : MonoBehaviour {
 		var g = pixel.g / 255f;
 		var b = pixel.b / 255f;
 		var a = pixel.a / 255f;
-		var newpixel = new Color32((byte)(r * r * 255), (byte)(g * g * 255), (byte)(b * b * 255), (byte)(alpha ? a * a * 255 : 255));
-		return newpixel;
+		return new Color32((byte)(r * r * 255), (byte)(g * g * 255), (byte)(b * b * 255), (byte)(alpha ? a * a * 255 : 255));
 	}
 
 	public virtual Color32 HuePixel32(Color32 pixel, int offset) {
