@@ -134,7 +134,7 @@ public class ThreadingScript : MonoBehaviour {
 		OriginalTexturePixels = OriginalTexture.GetPixels32();
 		FinalTexturePixels = FinalTexture.GetPixels32();
 
-		((RawImage)(FinalTextureTransform.GetComponent(typeof(RawImage)))).texture = FinalTexture;
+		FinalTextureTransform.GetComponent<RawImage>().texture = FinalTexture;
 		((RectTransform)FinalTextureTransform).sizeDelta = TextureResolution;
 
 		FinalTextureTransform.gameObject.SetActive(true);

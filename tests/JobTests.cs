@@ -49,7 +49,7 @@ public class JobTests {
 	}
 
 	// Texture pixels run bottom row first, so the picture's top row comes last.
-	Color32[] Shown() { return ((RawImage)Scene.Viewer.FinalTextureTransform.GetComponent(typeof(RawImage))).texture.GetPixels32(); }
+	Color32[] Shown() { return Scene.Viewer.FinalTextureTransform.GetComponent<RawImage>().texture.GetPixels32(); }
 
 	static bool Green(Color32 pixel) { return pixel.r < 2 && pixel.g > 253 && pixel.b < 2; }
 

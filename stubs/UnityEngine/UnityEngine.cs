@@ -115,7 +115,7 @@ namespace UnityEngine {
 	public class Component : Object {
 		public GameObject gameObject { get; internal set; }
 
-		public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
+		public T GetComponent<T>() where T : Component { return (T)gameObject.GetComponent(typeof(T)); }
 	}
 
 	public class Transform : Component, IEnumerable {
